@@ -1,0 +1,39 @@
+using System;
+
+using Owin;
+using Microsoft.Owin;
+
+using TLibs;
+
+using Microsoft.AspNet.SignalR;
+
+namespace SyriVel
+{
+    public class Startup
+    {
+		public void Configuration(IAppBuilder app)
+		{
+			try
+			{
+				// start server debug
+				TFile.WriteLog( "\nstarting..." );
+
+				// map hub
+				app.MapSignalR();
+
+				// initialize hub
+				WebSyriVelHub.AfterInitialize();
+
+				// change hub timeout options
+				GlobalHost.Configuration.DisconnectTimeout = TimeSpan.FromSeconds( 60 );
+				GlobalHost.Configuration.KeepAlive = TimeSpan.FromSeconds( 20 );
+				GlobalHost.Configuration.MaxIncomingWebSocketMessageSize = null;
+			}
+			catch ( Exception exception )
+			{
+				// log error
+				TFile.WriteLog( exception.Message );
+			}
+		}
+    }
+}
