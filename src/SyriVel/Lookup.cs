@@ -38,7 +38,7 @@ namespace SyriVel
             // pairs further down maps every field index to its column name.
             await TLookup.Initialize(branchId, Table_EnumCount, Field_EnumCount, CacheKey_IdCache, CacheKey_CodeCache, CacheKey_ObjectCache,
                           new (TableIndex, TableData)[9]
-                            {(Table_Setup, new() { TableName = "ltbl01", FieldIndexes = new[] { Field_Company, Field_CompanyHide, Field_CompanyStyle, Field_Acronym, Field_LogoMain,
+                            {(Table_Setup, new() { TableName = "setup", FieldIndexes = new[] { Field_Company, Field_CompanyHide, Field_CompanyStyle, Field_Acronym, Field_LogoMain,
                                                                                       Field_LogoWidth, Field_LogoHeight, Field_Govt, Field_Address, Field_TelNo } })
                             ,(Table_Users, new() { TableName = "ltbl91", FieldIndexes = new[] { Field_Code, Field_Name, Field_Photo, Field_Level, Field_Master, Field_Passwordh,
                                                                                    Field_Dept, Field_Branch, Field_Office, Field_Location, Field_OfficeOnly } })
@@ -49,10 +49,10 @@ namespace SyriVel
                             ,(Table_DbFilesSetupPics, new() { TableName = TApp.Database+".dbfile11", FieldIndexes = new[] { Field_FileName } })
                             ,(Table_DbFilesUsersPhoto, new() { TableName = TApp.Database+".dbfile17", FieldIndexes = new[] { Field_FileName } })
                             ,(Table_DbFilesItemPhoto, new() { TableName = TApp.Database+".dbfile19", FieldIndexes = new[] { Field_FileName } })
-                            }, new[] { (Field_Id,"id"), (Field_Code,"code"), (Field_Name,"name"), (Field_Address,"address"), (Field_TelNo,"telno"), (Field_Passwordh,"password"), (Field_Level,"level"), (Field_Master,"master"), (Field_Menu,"menu"), (Field_Priv,"priv"),
+                            }, new[] { (Field_Id,"id"), (Field_Code,"code"), (Field_Name,"name"), (Field_Address,"address"), (Field_TelNo,"telno"), (Field_Passwordh,"passwordh"), (Field_Level,"level"), (Field_Master,"master"), (Field_Menu,"menu"), (Field_Priv,"priv"),
                                       (Field_Photo,"photo"), (Field_FileName,"filename"), (Field_Sex,"sex"), (Field_Type,"type"), (Field_Dept,"dept"), (Field_Branch,"ltbl09"), (Field_Office,"ltbl10"), (Field_Location,"location"), (Field_Unit,"unit"),
                                       (Field_OfficeOnly,"officeonly"), (Field_Company,"company"), (Field_CompanyHide,"companyhide"), (Field_CompanyStyle,"companystyle"), (Field_Acronym,"acronym"), (Field_LogoMain,"logomain"),
-                                      (Field_LogoWidth,"logowidth"), (Field_LogoHeight,"logoheight"), (Field_Govt,"govt")}, (i, v) => { }, (i, v) => { }, (i, v) => { },
+                                      (Field_LogoWidth,"iwidth"), (Field_LogoHeight,"iheight"), (Field_Govt,"govt")}, (i, v) => { }, (i, v) => { }, (i, v) => { },
                                                                                                                                                                   (i) => { }, "FENVIVIA_CYDABEX_DB", cacheUrl);
 
         }

@@ -2,7 +2,6 @@ using Jil;
 using Newtonsoft.Json.Linq;
 using TLibs;
 using TWebApi;
-using Microsoft.Owin.BuilderProperties;
 using System.Net.Http;
 
 namespace SyriVel

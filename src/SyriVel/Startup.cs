@@ -1,7 +1,6 @@
 using System;
 
 using Owin;
-using Microsoft.Owin;
 
 using TLibs;
 

@@ -4,8 +4,6 @@ using JilFormatter1;
 using TLibs;
 using TWebApi;
 using Owin;
-using Microsoft.Owin.BuilderProperties;
-using Microsoft.Owin;
 using Microsoft.AspNet.SignalR;
 using System;
 using System.Net.Http.Handlers;

@@ -275,6 +275,7 @@ namespace SyriVel
                     }
                     result.Append(result2.ToString());
                     result.Append(result3.ToString());
+                    Clients.Caller.response(NewCommandId(), TSecurity.EncryptXOR(result.ToString(), 64));
                 }
             }
             catch (Exception e)

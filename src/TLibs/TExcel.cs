@@ -78,7 +78,7 @@ namespace TLibs
         /// An empty header returns -1, which ReadString treats as absent; a non-empty header that
         /// is not found throws rather than returning -1.
         /// </summary>
-        public static int HeaderIndex(ExcelDataReader.IExcelDataReader reader, string header, int fromIndex = 0)
+        public static int HeaderIndex(this ExcelDataReader.IExcelDataReader reader, string header, int fromIndex = 0)
         {
             if (header.Length > 0)
             {
@@ -94,7 +94,7 @@ namespace TLibs
             throw new System.Exception("[" + header + "]를 찾을 수 없습니다.");
         }
 
-        public static string ReadString(ExcelDataReader.IExcelDataReader reader, int index)
+        public static string ReadString(this ExcelDataReader.IExcelDataReader reader, int index)
         {
             if (index != -1)
             {

@@ -68,7 +68,9 @@ namespace SyriVel.Controllers
 						rateBranches[max] = new CodeBranch { Code = dataReader.GetString( 1 ), Branch = dataReader.GetByte( 2 ) };
 						while ( dataReader.Read() )
 						{
-							rateBranches[dataReader.GetByte( 0 )] = new CodeBranch { Code = dataReader.GetString( 1 ), Branch = dataReader.GetByte( 2 ) };
+							byte id = dataReader.GetByte( 0 );
+							if ( id >= rateBranches.Length ) Array.Resize( ref rateBranches, id + 1 );
+							rateBranches[id] = new CodeBranch { Code = dataReader.GetString( 1 ), Branch = dataReader.GetByte( 2 ) };
 						}
 					}
 				}

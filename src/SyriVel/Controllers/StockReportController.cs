@@ -142,7 +142,7 @@ namespace SyriVel.Controllers
 			string where = string.Empty;
 			string comp = begin < start ? ">=" : "<=";
 			TString.AddAnd( ref where, "t0.Office = ?v1", office > 0, false );
-			TString.AddAnd( ref where, string.Format( "t1.Move {0} ?v6 AND t1.Move <= ?v4", comp ), true, false );
+			TString.AddAnd( ref where, string.Format( "t1.Move {0} ?v3 AND t1.Move <= ?v4", comp ), true, false );
 			using ( PooledReader pooledReader = new PooledReader( DataConnection, out MySqlDataReader dataReader,
 				"SELECT t1.Code, t1.Kind, SUM(t1.Quantity) FROM Movements AS t1" +
 				" JOIN Stations AS t0 ON t0.Id = t1.Station" +
@@ -164,7 +164,7 @@ namespace SyriVel.Controllers
 
 					if ( totals.TryGetValue( code, out Totals value ) )
 					{
-						value.Period[index] = total;
+						value.Period[index] += total;
 					}
 					else
 					{
