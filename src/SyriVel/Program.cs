@@ -69,7 +69,7 @@ public class Program {
 
             if ( location == 0 ) {       // location-less
                 conn.ExecNonQuery( "insert into prmovf (trantype,tranid,store,kdat) values (?tran,?tranid,?store,?kdat)", new MySqlParameter[] { par1[0], par1[1], TConnection.Parameter("store", MySqlDbType.UByte, store), py1 } );
-                conn.ExecNonQuery( $"update prmovf set {kdat}qty=(select sum(kqty) from {QuoteName( detName )} where trantype=?tran and tranid=?tranid),amount=(select amount from {QuoteName( name )} where pcode=?tranid) where trantype=?tran and tranid=?tranid", par1 );
+                conn.ExecNonQuery( $"update prmovf set {kdat}qty=(select sum(kqty) from {QuoteName( detName )} where trantype=?tran and tranid=?tranid),amount=(select amount from {QuoteName( name )} where pcode=?tranid) where trantype=?tran and tranid=?tranid", new MySqlParameter[] { par1[0], par1[1], py1 } );
             }
         }
     };

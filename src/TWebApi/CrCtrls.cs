@@ -73,7 +73,9 @@ namespace TWebApi {
     }
     
     public System.Threading.Tasks.Task<HttpResponseMessage> ExecuteAsync(System.Threading.CancellationToken cancellationToken) {
-      return System.Threading.Tasks.Task.FromResult(new HttpResponseMessage(HttpStatusCode.BadRequest) { Content = new StringContent(_prefix + _message, Encoding.UTF8, TapUtil.TEXT_PLAIN) });
+      // fastcgi-mono-server4 turns a 400 with empty content into a 200: an empty message goes without content.
+      string text = _prefix + _message;
+      return System.Threading.Tasks.Task.FromResult(new HttpResponseMessage(HttpStatusCode.BadRequest) { Content = text.Length == 0 ? null : new StringContent(text, Encoding.UTF8, TapUtil.TEXT_PLAIN) });
     }
   }
 

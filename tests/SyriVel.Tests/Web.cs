@@ -8,6 +8,8 @@ using MySqlConnector;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SyriVel.Tests
 {
     /// <summary>

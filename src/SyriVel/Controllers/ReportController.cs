@@ -134,6 +134,7 @@ namespace SyriVel.Controllers
 							// IMPORTANT! This requires an ORDER BY item, branch, effective from the query
 							if ( effective < request.Start && list[list.Count - 1].Effective <= request.Start )
 							{
+								list[list.Count - 1] = new EffectiveRate { Effective = effective, Cost = cost, Rate = rate };
 								continue;
 							}
 							list.Add( new EffectiveRate { Effective = effective, Cost = cost, Rate = rate } );

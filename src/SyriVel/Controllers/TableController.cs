@@ -626,7 +626,7 @@ namespace SyriVel.Controllers
 			{
 				var par = await TWebUtil.RequestJson<RequestSearchNext>(Request);
 				var cSql = TSecurity.DecryptXpr(par.Sql);
-				var cZ = par.Operator == ">" ? "" : "-";
+				var cZ = par.Operator == ">" ? "" : " DESC";
 				switch (cSql.Length)
 				{
 					case 0:
