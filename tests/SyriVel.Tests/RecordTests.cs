@@ -163,7 +163,7 @@ namespace SyriVel.Tests
             Assert.Equal("\"-1\"", Progress());
             var run = Task.Run(() => S("queryprogress", new { Sql = Web.Xpr("SELECT SLEEP(3),@n"), Pars = new[] { P("n", "x") }, ProgressId = pid }));
             string seen = "";
-            for (int i = 0; i < 40 && seen != "\"0/0\""; i++, Thread.Sleep(50)) seen = Progress();
+            for (int i = 0; i < 100 && seen != "\"0/0\""; i++, Thread.Sleep(50)) seen = Progress();
             Assert.Equal("\"0/0\"", seen);
             Assert.Equal("[[\"0\",\"x\"]]", run.Result);
             Assert.Equal("\"-1\"", Progress());

@@ -144,6 +144,7 @@ namespace SyriVel.Tests
             Assert.Equal(p + "B", (string)R("searchnext", new { TableName = "ltbl91", Code = p + "A", OtherFields = "code", Operator = ">", Cond = "AND code LIKE @p", Pars = lk })[0]);
             Assert.Equal(p + "C", (string)R("searchnext", new { TableName = "ltbl91", Code = p + "B", Sql = Web.Xpr("*"), Operator = ">", Cond = "AND code LIKE @p", Pars = lk })[1]);
             Assert.Equal("", Bad(Web.Post("searchnext", new { Code = p + "C", Sql = Web.Xpr("SELECT A.code FROM ltbl91 A"), Operator = ">", Cond = "AND A.code LIKE @p", Pars = lk })));
+            Assert.Equal(p + "B", (string)R("searchnext", new { TableName = "ltbl91", Code = p + "C", OtherFields = "code", Operator = "<", Cond = "AND code LIKE @p", Pars = lk })[0]);
 
             string[] Like(object body) => R("searchlike", body).Select(r => (string)r[0]).ToArray();
             Assert.Equal(new[] { p + "A", p + "B" }, Like(new { TableName = "ltbl91", OtherFields = "code", Field = "code", Value = p, Limit = 2 }));
