@@ -74,25 +74,18 @@ namespace SyriVel.Tests
             return auth;
         }
 
-        public static int Exec(string sql, params (string, object)[] pars)
-        {
-            using (var conn = new MySqlConnection(Db))
-            using (var cmd = new MySqlCommand(sql, conn))
-            {
-                conn.Open();
-                foreach (var (name, value) in pars) cmd.Parameters.AddWithValue(name, value);
-                return cmd.ExecuteNonQuery();
-            }
-        }
+        public static int Exec(string sql, params (string, object)[] pars) => Run(sql, pars, cmd => cmd.ExecuteNonQuery());
 
-        public static object Scalar(string sql, params (string, object)[] pars)
+        public static object Scalar(string sql, params (string, object)[] pars) => Run(sql, pars, cmd => cmd.ExecuteScalar());
+
+        static T Run<T>(string sql, (string, object)[] pars, Func<MySqlCommand, T> run)
         {
             using (var conn = new MySqlConnection(Db))
             using (var cmd = new MySqlCommand(sql, conn))
             {
                 conn.Open();
                 foreach (var (name, value) in pars) cmd.Parameters.AddWithValue(name, value);
-                return cmd.ExecuteScalar();
+                return run(cmd);
             }
         }
     }
