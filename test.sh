@@ -13,4 +13,6 @@ start_db
 start_backup
 start_web
 export SYRIVEL_URL=http://127.0.0.1:$WEB_PORT SYRIVEL_DB="Server=127.0.0.1;Port=$DB_PORT;Database=users;Uid=root;Pwd="
-cd "$ROOT" && xvfb-run -a dotnet test tests/SyriVel.Tests/SyriVel.Tests.csproj --no-build -nologo -v q
+# -noreset: Windows Forms opens and closes one X connection before its own; a reset then can refuse the next.
+cd "$ROOT" && xvfb-run -a -s "-screen 0 1280x1024x24 -noreset" \
+  dotnet test tests/SyriVel.Tests/SyriVel.Tests.csproj --no-build -nologo -v q --logger "console;verbosity=minimal"
