@@ -82,6 +82,7 @@ namespace SyriVel
                 case "check-user": check_user(adata); break;
                 case "pulse": Clients.Caller.response(NewCommandId(), "pulse-" + DateTime.Now.Ticks); break;
                 case "log": log(adata); break;
+                case "new-pass": new_pass(adata); break;
             }
         }
 

@@ -61,9 +61,10 @@ namespace TLibs
         readonly PooledReader pooledReader;
         readonly PooledCommand pooledCommand;
 
-        public PooledReaderCommand(TConnection conn, out MySqlDataReader reader, out MySqlCommand modify, string sql, params MySqlParameter[] pars)
+        public PooledReaderCommand(TConnection conn, out MyReader reader, out MySqlCommand modify, string sql, params MySqlParameter[] pars)
         {
-            pooledReader = new PooledReader(conn, out reader, sql, pars);
+            pooledReader = new PooledReader(conn, out MySqlDataReader dataReader, sql, pars);
+            reader = new MyReader(dataReader);
             try
             {
                 pooledCommand = new PooledCommand(conn, out modify);

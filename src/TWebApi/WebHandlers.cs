@@ -18,10 +18,8 @@ namespace TWebApi {
       if (request.Method != HttpMethod.Options)
         return base.SendAsync(request, cancellationToken);
 
-      HttpResponseMessage response = new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(string.Empty) };
-      response.Content.Headers.Allow.Add("GET");
-      response.Content.Headers.Allow.Add("POST");
-      response.Content.Headers.Allow.Add("OPTIONS");
+      // No content: under fastcgi-mono-server4 a response with empty content loses its headers (as BadResult's did).
+      HttpResponseMessage response = new HttpResponseMessage(HttpStatusCode.OK);
       response.Headers.Add("Access-Control-Allow-Origin", "*");
       response.Headers.Add("Access-Control-Allow-Methods", "GET, POST, OPTIONS");
       response.Headers.Add("Access-Control-Allow-Headers",

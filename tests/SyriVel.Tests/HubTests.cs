@@ -84,6 +84,7 @@ namespace SyriVel.Tests
             object y = Ins("insert into ttlItem (ttlItemCode) values (@c)", ("@c", "HN" + t));
             Web.Exec("insert into ttlPrice values (@x, 0, 12.50, 10), (@x, 99991231, 1, 0)", ("@x", x));
             Web.Exec("insert into tblUser (UserName, Active) values (@u, 0)", ("@u", "U" + t));
+            Web.Exec("insert into user (UserId) values (@c)", ("@c", cus));
             try
             {
                 Connect();
@@ -102,6 +103,9 @@ namespace SyriVel.Tests
                 Assert.Equal("msginactive,U" + t, Cmd("check-user,0,0,U" + t));
                 Assert.Equal("msgunknown,V" + t, Cmd("check-user,0,0,V" + t));
                 Assert.True(long.Parse(Cmd("pulse").Substring(6)) > t);
+                string pass = X(Cmd($"new-pass,,{cus}"));
+                Assert.Matches("^new-pass,[0-9]{8}$", pass);
+                Assert.Equal(TableTests.Sha(pass.Substring(9)), Web.Scalar("select LoginPass from user where UserId = @c", ("@c", cus)));
                 Send("log,Client,L" + t);
                 Assert.Equal("barkind", Cmd("log,Bad Kind,x"));
                 for (int i = 0; i < 50 && Web.Scalar("select Id from tblLog where Data = @d", ("@d", "L" + t)) == null; i++) Thread.Sleep(100);
@@ -109,8 +113,8 @@ namespace SyriVel.Tests
             }
             finally
             {
-                Web.Exec("delete from ttlItem where ttlItemId in (@x, @y); delete from ttlPrice where ttlItemId = @x; delete from tblUser where UserName = @u; delete from tblLog where Data = @d",
-                    ("@x", x), ("@y", y), ("@u", "U" + t), ("@d", "L" + t));
+                Web.Exec("delete from ttlItem where ttlItemId in (@x, @y); delete from ttlPrice where ttlItemId = @x; delete from tblUser where UserName = @u; delete from tblLog where Data = @d; delete from user where UserId = @c",
+                    ("@x", x), ("@y", y), ("@u", "U" + t), ("@d", "L" + t), ("@c", cus));
             }
         }
     }

@@ -17,7 +17,7 @@ namespace SyriVel.Tests
         static readonly HttpClient client = new HttpClient();
         readonly string p = "TT" + Guid.NewGuid().ToString("N").Substring(0, 12).ToUpper();
 
-        static string Sha(string s) => string.Concat(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(s)).Select(b => b.ToString("x2")));
+        internal static string Sha(string s) => string.Concat(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(s)).Select(b => b.ToString("x2")));
 
         static string Pin(uint id) => Math.Truncate(id * 1.90817263544536271809m % 1 * 100000).ToString();
 
@@ -184,9 +184,9 @@ namespace SyriVel.Tests
             try
             {
                 object person = Web.Scalar("INSERT INTO persons (surname) VALUES ('de  la Cruz'); SELECT LAST_INSERT_ID()");
-                Web.Exec($"INSERT INTO {t} (id,firstname,personid,passwordh) VALUES (1,' Ann ',@i,''),(2,'Bob',@i,NULL),(3,'Cy',@i,'kept')", ("@i", person));
-                Assert.Equal(2, (int)Web.PostJson("initpassword", new { TableName = t }));
-                Assert.Equal(new[] { Sha("DLCANN"), Sha("DLCBOB"), "kept" }, Enumerable.Range(1, 3).Select(i => (string)Web.Scalar($"SELECT passwordh FROM {t} WHERE id={i}")));
+                Web.Exec($"INSERT INTO {t} (id,firstname,personid,passwordh) VALUES (1,' Ann ',@i,''),(2,'Bob',@i,NULL),(3,'Cy',@i,'kept'),(4,'Bo',0,'')", ("@i", person));
+                Assert.Equal(3, (int)Web.PostJson("initpassword", new { TableName = t }));
+                Assert.Equal(new[] { Sha("DLCANN"), Sha("DLCBOB"), "kept", Sha("BO") }, Enumerable.Range(1, 4).Select(i => (string)Web.Scalar($"SELECT passwordh FROM {t} WHERE id={i}")));
                 Assert.Equal(0, (int)Web.PostJson("initpassword", new { TableName = t }));
             }
             finally
@@ -213,6 +213,11 @@ namespace SyriVel.Tests
             Assert.Equal(id, (uint)Web.Login(p, "pw1")["Item1"]);
             Assert.Equal(HttpStatusCode.OK, Send($"{id}:{pin}", "pw2"));
             Assert.Equal(id, (uint)Web.Login(p, "pw2")["Item1"]);
+            var preflight = new HttpRequestMessage(HttpMethod.Options, Web.Url + "/changepassword");
+            preflight.Headers.Add("Access-Control-Request-Headers", "content-type");
+            HttpResponseMessage answer = client.SendAsync(preflight).Result;
+            Assert.Equal("*", Assert.Single(answer.Headers.GetValues("Access-Control-Allow-Origin")));
+            Assert.Equal("content-type", Assert.Single(answer.Headers.GetValues("Access-Control-Allow-Headers")));
         }
     }
 }

@@ -83,7 +83,7 @@ CREATE PROCEDURE spLogClient(ppData VARCHAR(255)) INSERT INTO tblLog (Data) VALU
 CREATE TABLE general.useract (id INT UNSIGNED AUTO_INCREMENT PRIMARY KEY, userid INT UNSIGNED, usertype TINYINT UNSIGNED, form TINYINT UNSIGNED,
   type TINYINT UNSIGNED, sub INT UNSIGNED, info VARCHAR(255), DateTimeE INT);
 
--- seed rows: company "Syri Vel Trading", address "1 Main Street" (AES per conventions.md); first user ADMIN / admin123
+-- seed rows: company "Syri Vel Trading", address "1 Main Street" (AES, src/TLibs/TSecurity.cs Decrypt256Ex); first user ADMIN / admin123
 INSERT INTO setup (id, company, address, telno, logomain) VALUES (1, '/yNoQ6E9FYb5/YP7HSGQ8zPrdrPBIY8EmRb50LvAdYs=', 'jm/EtaDtMh0Gr6rTt0dOtQ==', '555-0100', 0);
 INSERT INTO ltbl92 (id, menu, priv) VALUES (1, 'all', 'all');
 INSERT INTO ltbl91 (id, code, name, firstname, level, master, passwordh, officeonly, photo)
