@@ -34,11 +34,9 @@ namespace Jil
             JsonSerializer.Create(options.Settings).Serialize(output, data);
         }
 
-        // Returns object, not T: JilExtensions binds it to Func<TextReader, Options, object>, which a T return
-        // cannot do when T is a value type.
-        public static object Deserialize<T>(TextReader reader, Options options)
+        public static T Deserialize<T>(TextReader reader, Options options)
         {
-            return JsonSerializer.Create(options.Settings).Deserialize(reader, typeof(T));
+            return (T)JsonSerializer.Create(options.Settings).Deserialize(reader, typeof(T));
         }
     }
 }

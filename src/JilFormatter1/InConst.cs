@@ -7,6 +7,7 @@ using System.Net.Http.Headers;
 using System.Net.Http.Formatting;
 using System.Collections.Concurrent;
 using System.Reflection;
+using System.Linq.Expressions;
 using Jil;
 using System.Threading.Tasks;
 
@@ -83,6 +84,12 @@ internal static class JilExtensions {
   }
 
   private static Func<TextReader, Options, object> GetDeserializeDelegate(Type returnType) {
+    if (returnType.IsValueType) {
+      // A value-type return is not covariant with object, so the compiled call boxes it.
+      ParameterExpression reader = Expression.Parameter(typeof(TextReader)), options = Expression.Parameter(typeof(Options));
+      Expression call = Expression.Call(_defDeserializeMethod.MakeGenericMethod(returnType), reader, options);
+      return Expression.Lambda<Func<TextReader, Options, object>>(Expression.Convert(call, typeof(object)), reader, options).Compile();
+    }
     var deserialize = (Func<TextReader, Options, object>)_defDeserializeMethod.MakeGenericMethod(returnType).CreateDelegate(typeof(Func<TextReader, Options, object>));
     return deserialize;
   }

@@ -132,6 +132,7 @@ namespace SyriVel.Tests
             Assert.Equal("{\"Id\":7,\"Name\":\"Tea ü\",\"Prices\":[1.5]}", Encoding.UTF8.GetString(reply.ReadAsByteArrayAsync().Result));
             Order o = new StringContent("{\"Id\":9,\"Name\":\"Milk ü\",\"Prices\":[2.25,3]}", Encoding.UTF8, "text/json").ReadAsAsync<Order>(new[] { f }).Result;
             Assert.Equal((9, "Milk ü", 2.25m, 3m), (o.Id, o.Name, o.Prices[0], o.Prices[1]));
+            Assert.Equal(42, new StringContent("42", Encoding.UTF8, "application/json").ReadAsAsync<int>(new[] { f }).Result);
         }
     }
 }
