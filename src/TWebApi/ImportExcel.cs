@@ -114,7 +114,7 @@ namespace TWebApi {
       for( i = 0; i < iMax; i++) {
         dicts[i] = new Dictionary<string, uint>();
         // The empty key is always present, so even a column with no codes gives a dictionary of
-        // count 1, and InvalidCodes will query it too.
+        // count 1; InvalidCodes skips it.
         dicts[i][string.Empty] = 0;
       }
 
@@ -251,7 +251,7 @@ namespace TWebApi {
 
       // One command is reused for all lookups, only the @Code value changing.
       using (PooledCommand pooledCmd = new PooledCommand(conn, out MySqlCommand cmd)) {
-        foreach (string codeUpp in codesDict.Keys.ToList()) {
+        foreach (string codeUpp in codesDict.Keys.Where(key => key.Length > 0).ToList()) {
           code.Value = codeUpp;
 
           object scalar = TConnection.NewScalar(cmd, query, code);
