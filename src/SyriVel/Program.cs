@@ -267,12 +267,16 @@ public class Program {
         conn.ExecNonQuery( "INSERT INTO prloc (pcode,locid,productid,kdat,cost,qty) VALUES (?pcode,?locid,?productid,?kdat,?cost,?qty) ON DUPLICATE KEY UPDATE qty=prloc.qty+VALUES(qty),kdat=VALUES(kdat),cost=VALUES(cost)", pars );
     }
 
-    static string QuoteName(string name) {
+    public static string QuoteName(string name) {
         string[] parts = name.Split('.');
         for (int i = 0; i < parts.Length; i++) {
             parts[i] = "`" + parts[i].Replace("`", "``") + "`";
         }
         return string.Join(".", parts);
+    }
+
+    public static string QuoteNames(string names) {
+        return string.Join(",", Array.ConvertAll(names.Split(','), name => QuoteName(name.Trim())));
     }
 
     static decimal GetLastPrice(TConnection conn, uint pcode) {

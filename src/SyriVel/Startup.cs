@@ -26,12 +26,12 @@ namespace SyriVel
 				// change hub timeout options
 				GlobalHost.Configuration.DisconnectTimeout = TimeSpan.FromSeconds( 60 );
 				GlobalHost.Configuration.KeepAlive = TimeSpan.FromSeconds( 20 );
-				GlobalHost.Configuration.MaxIncomingWebSocketMessageSize = null;
+				GlobalHost.Configuration.MaxIncomingWebSocketMessageSize = 64 * 1024;
 			}
 			catch ( Exception exception )
 			{
 				// log error
-				TFile.WriteLog( exception.Message );
+				TFile.WriteLog( exception.ToString() );
 			}
 		}
     }

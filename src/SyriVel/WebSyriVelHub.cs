@@ -17,6 +17,7 @@ namespace SyriVel
     public class WebSyriVelHub : Hub
     {
         static volatile uint count_req = 0;
+        static readonly object count_lock = new object();
         static TConnection db = new TConnection();
         static ConcurrentDictionary<string, ushort> users = new ConcurrentDictionary<string, ushort>();
 
@@ -39,8 +40,11 @@ namespace SyriVel
 
         static uint NewCommandId()
         {
-            count_req = (count_req % uint.MaxValue) + 1;
-            return count_req;
+            lock (count_lock)
+            {
+                count_req = (count_req % uint.MaxValue) + 1;
+                return count_req;
+            }
         }
 
         static string ReportException(Exception e)

@@ -136,6 +136,7 @@ namespace SyriVel.Tests
             Web.Exec("INSERT INTO transaction SET push=@x;INSERT INTO sale_po SET request=@x+1", ("@x", x));
             string Exist(long id) => J("tranexist", new { Field = "push", TranTables = "transaction,sale_po.request", Id = id }).ToString();
             Assert.Equal(new[] { "transaction", "sale_po", "" }, new[] { Exist(x), Exist(x + 1), Exist(x + 2) });
+            Web.NeedLogin("tranexist");
         }
 
         static object Q(string sql, string n) => new { Sql = Web.Xpr(sql), Pars = new[] { P("n", n) } };
@@ -153,6 +154,7 @@ namespace SyriVel.Tests
             Assert.Equal($"[\"{tag}1\",\"{tag}2\"]", S("querycol", Q(sel, tag)));
             Assert.Equal("\"2\"", S("queryscalar", Q("SELECT COUNT(*) FROM ltbl13 WHERE name=@n", tag)));
             Assert.Equal("null", S("queryscalar", Q(sel, tag + "?")));
+            Web.NeedLogin("query", "queries", "queryrow", "querycol", "queryscalar", "queryprogress");
         }
 
         [Fact]
@@ -195,6 +197,7 @@ namespace SyriVel.Tests
             Assert.Equal("null", S("fldsfromid", new { TableName = "accounts", Fields = "code", Id = 0 }));
             Assert.Equal("1,0", S("checkexist", new { Table = "accounts", Cond = "parentid=" + a }) + "," + S("checkexist", new { Table = "accounts", Cond = "id=0" }));
             Assert.Equal("2,0", S("countsubaccts", new { TableName = "accounts", Parent = a }) + "," + S("countsubaccts", new { TableName = "accounts", Parent = 0 }));
+            Web.NeedLogin("idfromfld", "fldfromid", "fldsfromid", "checkexist", "countsubaccts");
         }
 
         [Fact]
@@ -222,6 +225,7 @@ namespace SyriVel.Tests
             Web.Exec("INSERT INTO ltbl13 (code,unit) VALUES (CONCAT(@p,'007'),'a'),(CONCAT(@p,'0099'),'a'),(CONCAT(@p,'008'),'b')", ("@p", pre));
             Assert.Equal(pre + "009", New(""));
             Assert.Equal(pre + "008", New("AND unit='a'"));
+            Web.NeedLogin("newcode");
         }
     }
 }

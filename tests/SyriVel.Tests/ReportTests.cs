@@ -76,6 +76,7 @@ namespace SyriVel.Tests
         [Fact]
         public void OptionsAdminShowsInTheNextLoginAndOptionsInstWriteUserLabel()
         {
+            Web.NeedLogin("saveoptionsadmin", "saveoptionsinst");
             byte govt = Convert.ToByte(Scalar("SELECT govt FROM setup WHERE id=1"));
             try
             {

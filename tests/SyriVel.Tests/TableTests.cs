@@ -150,12 +150,24 @@ namespace SyriVel.Tests
             Assert.Equal(new[] { p + "A", p + "B" }, Like(new { TableName = "ltbl91", OtherFields = "code", Field = "code", Value = p, Limit = 2 }));
             Assert.Empty(Like(new { TableName = "ltbl91", OtherFields = "code", Field = "name", Value = p, Limit = 9 }));
             Assert.Equal(3, Like(new { TableName = "ltbl91", OtherFields = "code", Field = "name", Value = p, IsName = 1, Limit = 9 }).Length);
-            Assert.Equal(new[] { ids[1].ToString() }, Like(new { TableName = "ltbl91", Sql = Web.Xpr("*"), Field = "name", Value = p + " B", Limit = 9 }));
+            Assert.Equal(new[] { ids[1].ToString() }, Like(new { TableName = "ltbl91", Sql = Web.Xpr("*"), Field = "name", Value = p + " B", IsName = 1, Limit = 9 }));
             Assert.Equal(new[] { p + "C" }, Like(new { Sql = Web.Xpr("SELECT A.code FROM ltbl91 A WHERE A.id>@i"), Field = "A.code", Value = p, IsWhere = 1, Cond = "", Limit = 9, Pars = new[] { Web.Par("@i", 2, ids[1]) } }));
 
             Assert.Equal(new[] { p + "C", p + "B", p + "A" }, R("idfieldarr", new { TableName = "ltbl91", Field = "code", Cond = "WHERE code LIKE @p ORDER BY code DESC", Pars = lk }).Select(r => (string)r[0]));
             string[] every = R("idfieldarr", new { TableName = "ltbl91", Field = "id", Cond = "" }).Select(r => (string)r[0]).ToArray();
             Assert.Subset(every.ToHashSet(), ids.Select(i => i.ToString()).Append("1").ToHashSet());
+            Web.NeedLogin("searchid", "searchcode", "searchnext", "searchlike", "idfieldarr");
+
+            string t = "tt_" + p;
+            Web.Exec($"CREATE TABLE {t} (id INT AUTO_INCREMENT PRIMARY KEY, name VARCHAR(60), FULLTEXT(name)); INSERT INTO {t} (name) VALUES ('walnut tree'), ('oak tree')");
+            try
+            {
+                Assert.Equal(new[] { "walnut tree" }, Like(new { Sql = Web.Xpr($"SELECT name FROM {t} WHERE id>0"), Field = "name", Value = "waln", IsWhere = 1, FullText = 1, Cond = "", Limit = 9 }));
+            }
+            finally
+            {
+                Web.Exec($"DROP TABLE {t}");
+            }
         }
 
         static object Change(uint id, string oldPp, string newPp, string retype, string info) =>

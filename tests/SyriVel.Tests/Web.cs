@@ -40,6 +40,15 @@ namespace SyriVel.Tests
         public static HttpResponseMessage Post(string path, object body, bool login = true) =>
             Send(HttpMethod.Post, path, new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json"), login);
 
+        /// <summary>
+        /// Each route answers 401 to a request without login.
+        /// </summary>
+        public static void NeedLogin(params string[] routes)
+        {
+            foreach (string route in routes)
+                Xunit.Assert.Equal(route + ":" + HttpStatusCode.Unauthorized, route + ":" + Post(route, new { }, false).StatusCode);
+        }
+
         public static string Text(HttpResponseMessage response) => response.Content.ReadAsStringAsync().Result;
 
         /// <summary>

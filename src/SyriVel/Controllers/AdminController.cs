@@ -22,6 +22,7 @@ namespace SyriVel.Controllers
 		}
 
 		[Route( "saveoptionsadmin" )]
+		[BasicAuthenticationFilter]
 		[HttpPost]
 		public async Task<IHttpActionResult> SaveOptionsAdmin()
 		{
@@ -48,6 +49,7 @@ namespace SyriVel.Controllers
 		}
 
 		[Route( "saveoptionsinst" )]
+		[BasicAuthenticationFilter]
 		[HttpPost]
 		public async Task<IHttpActionResult> SaveOptionsInst()
 		{

@@ -191,7 +191,7 @@ namespace SyriVel.Controllers
 
 		private string OrderByDescription( KeyValuePair<ushort, Totals> kvp )
 		{
-			return descriptions[kvp.Key].Name;
+			return descriptions.TryGetValue( kvp.Key, out Description desc ) ? desc.Name : string.Empty;
 		}
 
 		private void FillReport()

@@ -531,6 +531,7 @@ namespace SyriVel.Controllers
 		// TableController.SearchId
 		//------------------------------------------------------------------------
 
+		[BasicAuthenticationFilter]
 		[HttpPost, Route("searchid")]
 		public async Task<IHttpActionResult> SearchId ()
 		{
@@ -541,10 +542,10 @@ namespace SyriVel.Controllers
 				switch (cSql.Length)
 				{
 					case 0:
-						cSql = $"SELECT {par.OtherFields} FROM {par.TableName} {par.Cond}";
+						cSql = $"SELECT {Program.QuoteNames(par.OtherFields)} FROM {Program.QuoteName(par.TableName)} {par.Cond}";
 						break;
 					case 1:
-						cSql = $"SELECT * FROM {par.TableName} {par.Cond}";
+						cSql = $"SELECT * FROM {Program.QuoteName(par.TableName)} {par.Cond}";
 						break;
 					default:
 						var cAlias = cSql[8] == '.' ? $"{cSql[7]}." : string.Empty;
@@ -575,6 +576,7 @@ namespace SyriVel.Controllers
 		// TableController.SearchCode
 		//------------------------------------------------------------------------
 
+		[BasicAuthenticationFilter]
 		[HttpPost, Route("searchcode")]
 		public async Task<IHttpActionResult> SearchCode ()
 		{
@@ -585,10 +587,10 @@ namespace SyriVel.Controllers
 				switch (cSql.Length)
 				{
 					case 0:
-						cSql = $"SELECT {par.OtherFields} FROM {par.TableName} {par.Cond}";
+						cSql = $"SELECT {Program.QuoteNames(par.OtherFields)} FROM {Program.QuoteName(par.TableName)} {par.Cond}";
 						break;
 					case 1:
-						cSql = $"SELECT * FROM {par.TableName} {par.Cond}";
+						cSql = $"SELECT * FROM {Program.QuoteName(par.TableName)} {par.Cond}";
 						break;
 					default:
 						var cAlias = cSql[8] == '.' ? $"{cSql[7]}." : string.Empty;
@@ -619,6 +621,7 @@ namespace SyriVel.Controllers
 		// TableController.SearchNext
 		//------------------------------------------------------------------------
 
+		[BasicAuthenticationFilter]
 		[HttpPost, Route("searchnext")]
 		public async Task<IHttpActionResult> SearchNext ()
 		{
@@ -630,11 +633,11 @@ namespace SyriVel.Controllers
 				switch (cSql.Length)
 				{
 					case 0:
-						cSql = $"SELECT {par.OtherFields} FROM {par.TableName} WHERE code{par.Operator}@code {par.Cond} " +
+						cSql = $"SELECT {Program.QuoteNames(par.OtherFields)} FROM {Program.QuoteName(par.TableName)} WHERE code{par.Operator}@code {par.Cond} " +
 							$"ORDER BY code{cZ} LIMIT 1";
 						break;
 					case 1:
-						cSql = $"SELECT * FROM {par.TableName} WHERE code{par.Operator}@code {par.Cond} " +
+						cSql = $"SELECT * FROM {Program.QuoteName(par.TableName)} WHERE code{par.Operator}@code {par.Cond} " +
 							$"ORDER BY code{cZ} LIMIT 1";
 						break;
 					default:
@@ -667,6 +670,7 @@ namespace SyriVel.Controllers
 		// TableController.SearchLike
 		//------------------------------------------------------------------------
 
+		[BasicAuthenticationFilter]
 		[HttpPost, Route("searchlike")]
 		public async Task<IHttpActionResult> SearchLike ()
 		{
@@ -677,10 +681,10 @@ namespace SyriVel.Controllers
 				switch (cSql.Length)
 				{
 					case 0:
-						cSql = $"SELECT {par.OtherFields} FROM {par.TableName}";
+						cSql = $"SELECT {Program.QuoteNames(par.OtherFields)} FROM {Program.QuoteName(par.TableName)}";
 						break;
 					case 1:
-						cSql = $"SELECT * FROM {par.TableName}";
+						cSql = $"SELECT * FROM {Program.QuoteName(par.TableName)}";
 						break;
 				}
 
@@ -695,12 +699,13 @@ namespace SyriVel.Controllers
 				else
 				{
 					var cPlus = cFullText ? "+" : string.Empty;
-					cVal = cFullText ? string.Empty : (par.IsName == 0 ? "+%" : "%");
+					cVal = cFullText ? "+" : (par.IsName == 0 ? "%" : "+%");
 					for (int i = 0; i < cArrVal.Length; i++) cVal += $"{cPlus}{cArrVal[i]}{cWildChar}";
 					cVal = cVal.Substring(1);
 				}
 
-				var cFld = cFullText ? $"MATCH({par.Field}) AGAINST(@value IN BOOLEAN MODE) " : par.Field + " LIKE @value ";
+				var cField = Program.QuoteNames(par.Field);
+				var cFld = cFullText ? $"MATCH({cField}) AGAINST(@value IN BOOLEAN MODE) " : cField + " LIKE @value ";
 
 				MySqlParameter[] cPars;
 				if (par.Pars == null)
@@ -713,8 +718,8 @@ namespace SyriVel.Controllers
 					cPars[par.Pars.Length] = new MySqlParameter("@value", cVal);
 				}
 				var cRows = new List<string[]>();
-				using (new PooledReader(Conn, out var cReader, $"{cSql}{(par.IsWhere == 0 ? $" WHERE {cFld}{par.Cond}" : $"{par.Cond} AND {par.Field} LIKE @value ")}" +
-					$" ORDER BY {par.Field} LIMIT {par.Limit}", cPars))
+				using (new PooledReader(Conn, out var cReader, $"{cSql}{(par.IsWhere == 0 ? $" WHERE {cFld}{par.Cond}" : $"{par.Cond} AND {cFld}")}" +
+					$" ORDER BY {cField} LIMIT {par.Limit}", cPars))
 				{
 					TSql.ReadAll(cReader, cRows);
 				}
@@ -726,6 +731,7 @@ namespace SyriVel.Controllers
 		// TableController.IdFieldArr
 		//------------------------------------------------------------------------
 
+		[BasicAuthenticationFilter]
 		[HttpPost, Route("idfieldarr")]
 		public async Task<IHttpActionResult> IdFieldArr ()
 		{
@@ -734,7 +740,7 @@ namespace SyriVel.Controllers
 				var par = await TWebUtil.RequestJson<RequestIdFieldArr>(Request);
 				var cRows = new List<string[]>();
 				var cPars = TWebUtil.GetPars(par.Pars);
-				using (new PooledReader(Conn, out var cReader, $"SELECT {par.Field} FROM {par.TableName}" +
+				using (new PooledReader(Conn, out var cReader, $"SELECT {Program.QuoteNames(par.Field)} FROM {Program.QuoteName(par.TableName)}" +
 					$"{(par.Cond.Length == 0 ? string.Empty : " " + par.Cond)}", cPars))
 				{
 					TSql.ReadAll(cReader, cRows);
@@ -990,13 +996,13 @@ namespace SyriVel.Controllers
 						var cSplit = cItem.Split('.');
 						var cIdField = cSplit.Length == 1 ? par.TableName : cSplit[1];
 
-						if (Conn.ExecScalar($"SELECT id FROM {cSplit[0]} WHERE {cIdField}=@id {par.TranCond} LIMIT 1", cParId) != null)
+						if (Conn.ExecScalar($"SELECT id FROM {Program.QuoteName(cSplit[0])} WHERE {Program.QuoteName(cIdField)}=@id {par.TranCond} LIMIT 1", cParId) != null)
 							return Ok(JSON.Serialize($"中 Exists in table [{cSplit[0]}]."));
 					}
 				}
 
 				if (par.BeforeDelete != 0) Program.BeforeDelete[par.BeforeDelete](Conn, par.Id);
-				Conn.ExecNonQuery($"DELETE FROM {par.TableName} WHERE id={par.Id.ToString()}{par.Cond}",
+				Conn.ExecNonQuery($"DELETE FROM {Program.QuoteName(par.TableName)} WHERE id={par.Id.ToString()}{par.Cond}",
 					out _, out var cRowsAffected);
 				if (par.ExecAfter != 0) Program.ExecAfter[par.ExecAfter](Conn, par.ExecPars, 0, SqlTranType.Delete, par.Id);
 				if (par.TableIndex != -1) TLookup.DeleteRow((TableIndex)par.TableIndex, par.Id);
@@ -1103,6 +1109,7 @@ namespace SyriVel.Controllers
 		// TableController.TranExist
 		//------------------------------------------------------------------------
 
+		[BasicAuthenticationFilter]
 		[HttpPost, Route("tranexist")]
 		public async Task<IHttpActionResult> TranExist ()
 		{
@@ -1115,7 +1122,7 @@ namespace SyriVel.Controllers
 					var cSplit = cItem.Split('.');
 					var cField = cSplit.Length == 1 ? par.Field : cSplit[1];
 
-					if (Conn.ExecScalar($"SELECT id FROM {cSplit[0]} WHERE {cField}=@id {par.Cond} LIMIT 1", cParId) != null)
+					if (Conn.ExecScalar($"SELECT id FROM {Program.QuoteName(cSplit[0])} WHERE {Program.QuoteName(cField)}=@id {par.Cond} LIMIT 1", cParId) != null)
 						return Ok(JSON.Serialize(cSplit[0]));
 				}
 
@@ -1127,6 +1134,7 @@ namespace SyriVel.Controllers
 		// TableController.Query
 		//------------------------------------------------------------------------
 
+		[BasicAuthenticationFilter]
 		[HttpPost, Route("query")]
 		public async Task<IHttpActionResult> Query ()
 		{
@@ -1149,6 +1157,7 @@ namespace SyriVel.Controllers
 		// TableController.QueryProgress
 		//------------------------------------------------------------------------
 
+		[BasicAuthenticationFilter]
 		[HttpPost, Route("queryprogress")]
 		public async Task<IHttpActionResult> QueryProgress ()
 		{
@@ -1182,6 +1191,7 @@ namespace SyriVel.Controllers
 		// TableController.Queries
 		//------------------------------------------------------------------------
 
+		[BasicAuthenticationFilter]
 		[HttpPost, Route("queries")]
 		public async Task<IHttpActionResult> Queries ()
 		{
@@ -1209,6 +1219,7 @@ namespace SyriVel.Controllers
 		// TableController.QueryRow
 		//------------------------------------------------------------------------
 
+		[BasicAuthenticationFilter]
 		[HttpPost, Route("queryrow")]
 		public async Task<IHttpActionResult> QueryRow ()
 		{
@@ -1230,6 +1241,7 @@ namespace SyriVel.Controllers
 		// TableController.QueryCol
 		//------------------------------------------------------------------------
 
+		[BasicAuthenticationFilter]
 		[HttpPost, Route("querycol")]
 		public async Task<IHttpActionResult> QueryCol ()
 		{
@@ -1251,6 +1263,7 @@ namespace SyriVel.Controllers
 		// TableController.QueryScalar
 		//------------------------------------------------------------------------
 
+		[BasicAuthenticationFilter]
 		[HttpPost, Route("queryscalar")]
 		public async Task<IHttpActionResult> QueryScalar()
 		{
@@ -1268,6 +1281,7 @@ namespace SyriVel.Controllers
 		// TableController.IdFromField
 		//------------------------------------------------------------------------
 
+		[BasicAuthenticationFilter]
 		[HttpPost, Route("idfromfld")]
 		public async Task<IHttpActionResult> IdFromField ()
 		{
@@ -1275,7 +1289,7 @@ namespace SyriVel.Controllers
 			{
 				var par = await TWebUtil.RequestJson<RequestIdFromField>(Request);
 				var cRet = Conn.ExecScalar(
-					$"SELECT id FROM {par.TableName} WHERE {par.Field}=@value",
+					$"SELECT id FROM {Program.QuoteName(par.TableName)} WHERE {Program.QuoteName(par.Field)}=@value",
 					TConnection.Parameter("@value", MySqlDbType.VarChar, par.Value));
 
 				return TWebUtil.OkJson(cRet == null ? 0 : Convert.ToUInt32(cRet));
@@ -1286,6 +1300,7 @@ namespace SyriVel.Controllers
 		// TableController.FieldFromId
 		//------------------------------------------------------------------------
 
+		[BasicAuthenticationFilter]
 		[HttpPost, Route("fldfromid")]
 		public async Task<IHttpActionResult> FieldFromId ()
 		{
@@ -1293,7 +1308,7 @@ namespace SyriVel.Controllers
 			{
 				var par = await TWebUtil.RequestJson<RequestFieldFromId>(Request);
 				var cRet = Conn.ExecScalar(
-					$"SELECT {par.Field} FROM {par.TableName} WHERE id=@id",
+					$"SELECT {Program.QuoteName(par.Field)} FROM {Program.QuoteName(par.TableName)} WHERE id=@id",
 					TConnection.Parameter("@id", MySqlDbType.UInt32, par.Id));
 
 				return TWebUtil.OkJson(cRet == null ? string.Empty : cRet.ToString());
@@ -1304,6 +1319,7 @@ namespace SyriVel.Controllers
 		// TableController.FieldsFromId
 		//------------------------------------------------------------------------
 
+		[BasicAuthenticationFilter]
 		[HttpPost, Route("fldsfromid")]
 		public async Task<IHttpActionResult> FieldsFromId ()
 		{
@@ -1311,8 +1327,8 @@ namespace SyriVel.Controllers
 			{
 				var par = await TWebUtil.RequestJson<RequestFieldsFromId>(Request);
 				var cPar = TConnection.Parameter("@id", MySqlDbType.UInt32, par.Id);
-				using (new PooledReader(Conn, out var cReader, $"SELECT {par.Fields} " +
-					$"FROM {par.TableName} WHERE id=@id", cPar))
+				using (new PooledReader(Conn, out var cReader, $"SELECT {Program.QuoteNames(par.Fields)} " +
+					$"FROM {Program.QuoteName(par.TableName)} WHERE id=@id", cPar))
 				{
 					return TWebUtil.OkJson(cReader.Read() ? TSql.ReadRow(cReader, cReader.FieldCount) : null);
 				}
@@ -1323,6 +1339,7 @@ namespace SyriVel.Controllers
 		// TableController.CheckExist
 		//------------------------------------------------------------------------
 
+		[BasicAuthenticationFilter]
 		[HttpPost, Route("checkexist")]
 		public async Task<IHttpActionResult> CheckExist ()
 		{
@@ -1330,7 +1347,7 @@ namespace SyriVel.Controllers
 			{
 				var par = await TWebUtil.RequestJson<RequestIdCheckExist>(Request);
 				var cRet = Conn.ExecScalar(
-					$"SELECT id FROM {par.Table} WHERE {par.Cond} LIMIT 1");
+					$"SELECT id FROM {Program.QuoteName(par.Table)} WHERE {par.Cond} LIMIT 1");
 
 				return TWebUtil.OkJson(cRet == null ? 0 : 1);
 			}
@@ -1463,7 +1480,7 @@ namespace SyriVel.Controllers
 					_uploadResults[cUploadId] = "丢" + ex.Message + 
 						(ex.InnerException == null ? string.Empty : "\r\n" + ex.InnerException.Message) + 
 						(TApp.IsDebug ? "\n" + ex.StackTrace.Replace("\r\n", "\n") : string.Empty);
-				return new ErrorResult(string.Empty);
+				return cUploadId != 0 ? new ErrorResult(string.Empty) : new ErrorResult(ex);
 			}
 		}
 		// TableController.UploadResult
@@ -1610,6 +1627,7 @@ namespace SyriVel.Controllers
 		// TableController.CountSubAccts
 		//------------------------------------------------------------------------
 
+		[BasicAuthenticationFilter]
 		[HttpPost, Route("countsubaccts")]
 		public async Task<IHttpActionResult> CountSubAccts()
 		{
@@ -1622,7 +1640,7 @@ namespace SyriVel.Controllers
 				}
 				else
 				{
-					var cCnt = Conn.ExecScalar($"SELECT COUNT(id) AS cnt FROM {par.TableName} WHERE parentid=@id",
+					var cCnt = Conn.ExecScalar($"SELECT COUNT(id) AS cnt FROM {Program.QuoteName(par.TableName)} WHERE parentid=@id",
 						TConnection.Parameter("@id", MySqlDbType.UInt16, par.Parent));
 					return Ok(JSON.Serialize(Convert.ToInt32(cCnt)));
 				}
@@ -1652,6 +1670,7 @@ namespace SyriVel.Controllers
 				var cParPosition = TConnection.Parameter("@position", MySqlDbType.VarChar, string.Empty);
 				var cParHeading = TConnection.Parameter("@heading", MySqlDbType.VarChar, string.Empty);
 				var cParWidth = TConnection.Parameter("@width", MySqlDbType.UInt16, 0);
+				var cWidths = Array.ConvertAll(par.Data, cRow => ushort.Parse(cRow[3]));
 
 				Conn.ExecNonQuery("DELETE FROM SETUPSIGNATORIES WHERE (usrid=@userId AND usrtype=@userType AND actform=@actForm)",
 					cParUserId, cParUserType, cParActForm);
@@ -1663,7 +1682,7 @@ namespace SyriVel.Controllers
 					cParName.Value = cData[i][0];
 					cParPosition.Value = cData[i][1];
 					cParHeading.Value = cData[i][2];
-					cParWidth.Value = ushort.Parse(cData[i][3]);
+					cParWidth.Value = cWidths[i];
 						
 					TConnection.NewNonQuery(cModify, "INSERT INTO SETUPSIGNATORIES SET " +
 						"usrid=@userId,usrtype=@userType,actform=@actForm,pageno=@no,name=@name,position=@position,heading=@heading,width=@width",
@@ -1723,6 +1742,7 @@ namespace SyriVel.Controllers
 		// TableController.NewCode
 		//------------------------------------------------------------------------
 
+		[BasicAuthenticationFilter]
 		[HttpPost, Route("newcode")]
 		public async Task<IHttpActionResult> NewCode ()
 		{
@@ -1731,7 +1751,7 @@ namespace SyriVel.Controllers
 				var par = await TWebUtil.RequestJson<RequestNewCode>(Request);
 				var cPrefix = par.Prefix;
 				var cParPrefix = TConnection.Parameter("@prefix", MySqlDbType.VarChar, cPrefix + '%');
-				var cSel = $"SELECT code FROM {par.TableName} WHERE code LIKE @prefix {par.Cond} " +
+				var cSel = $"SELECT code FROM {Program.QuoteName(par.TableName)} WHERE code LIKE @prefix {par.Cond} " +
 					$"AND LENGTH(code)={(cPrefix.Length + par.Digits).ToString()} ORDER BY code DESC LIMIT 1";
 				var cRet = Conn.ExecScalar(cSel, cParPrefix);
 				var cNo = cRet == null ? 0 : TConvert.ToUInt(cRet.ToString().Substring(cPrefix.Length));
@@ -1742,7 +1762,7 @@ namespace SyriVel.Controllers
 				{ do {
 					cCode = cPrefix + (++cNo).ToString().PadLeft((int)par.Digits, '0');
 					cParCode.Value = cCode;
-				} while (TConnection.NewScalar(modify, "SELECT id FROM " + par.TableName + " WHERE code=@Code " + par.Cond, cParCode) != null); });
+				} while (TConnection.NewScalar(modify, "SELECT id FROM " + Program.QuoteName(par.TableName) + " WHERE code=@Code " + par.Cond, cParCode) != null); });
 				
 				return Ok(JSON.Serialize(cCode));
 			}
