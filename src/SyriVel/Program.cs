@@ -165,7 +165,7 @@ public class Program {
                 TWebApi.TLookup.TableRow level = TWebApi.TLookup.GetTableRowX( Lookup.Table_UserLevel, byte.Parse( rec.GetString( Lookup.Field_Level ) ) );
                 string menu = level.GetString( Lookup.Field_Menu );
                 string priv = level.GetString( Lookup.Field_Priv );
-                return TWebApi.TWebUtil.OkJson( new b<uint, string, string, string, int, string, uint, string, string, string, byte, byte, byte, byte, byte, byte>( id, data.Cc, rec.GetString( Lookup.Field_Name ), cardPins, date, appSettingStr, imageId, filePath, menu, priv, TConvert.FastByte( rec.GetNumericString( Lookup.Field_Master ) ), TConvert.FastByte( setup.GetNumericString( Lookup.Field_Govt ) ), TConvert.FastByte( rec.GetNumericString( Lookup.Field_Dept ) ), TConvert.FastByte( rec.GetNumericString( Lookup.Field_Branch ) ), TConvert.FastByte( rec.GetNumericString( Lookup.Field_Office ) ), TConvert.FastByte( rec.GetNumericString( Lookup.Field_Location ) ) ) );
+                return TWebApi.TWebUtil.OkJson( new Tuple16<uint, string, string, string, int, string, uint, string, string, string, byte, byte, byte, byte, byte, byte>( id, data.Cc, rec.GetString( Lookup.Field_Name ), cardPins, date, appSettingStr, imageId, filePath, menu, priv, TConvert.FastByte( rec.GetNumericString( Lookup.Field_Master ) ), TConvert.FastByte( setup.GetNumericString( Lookup.Field_Govt ) ), TConvert.FastByte( rec.GetNumericString( Lookup.Field_Dept ) ), TConvert.FastByte( rec.GetNumericString( Lookup.Field_Branch ) ), TConvert.FastByte( rec.GetNumericString( Lookup.Field_Office ) ), TConvert.FastByte( rec.GetNumericString( Lookup.Field_Location ) ) ) );
             default:
                 return TWebApi.TWebUtil.OkNull();
         }

@@ -3,7 +3,7 @@ namespace TLibs
     /// <summary>
     /// A record of sixteen values, serialized as fields Item1 to Item16.
     /// </summary>
-    public class b<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12, T13, T14, T15, T16>
+    public class Tuple16<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12, T13, T14, T15, T16>
     {
         public T1 Item1;
         public T2 Item2;
@@ -22,7 +22,7 @@ namespace TLibs
         public T15 Item15;
         public T16 Item16;
 
-        public b(T1 v1, T2 v2, T3 v3, T4 v4, T5 v5, T6 v6, T7 v7, T8 v8, T9 v9, T10 v10, T11 v11, T12 v12, T13 v13, T14 v14, T15 v15, T16 v16)
+        public Tuple16(T1 v1, T2 v2, T3 v3, T4 v4, T5 v5, T6 v6, T7 v7, T8 v8, T9 v9, T10 v10, T11 v11, T12 v12, T13 v13, T14 v14, T15 v15, T16 v16)
         {
             Item1 = v1; Item2 = v2; Item3 = v3; Item4 = v4; Item5 = v5; Item6 = v6; Item7 = v7; Item8 = v8;
             Item9 = v9; Item10 = v10; Item11 = v11; Item12 = v12; Item13 = v13; Item14 = v14; Item15 = v15; Item16 = v16;
