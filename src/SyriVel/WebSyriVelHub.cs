@@ -108,12 +108,12 @@ namespace SyriVel
             Clients.Caller.response(NewCommandId(), "msg" + v);
         }
 
-        void bar(Exception e)
+        void error(Exception e)
         {
             Clients.Caller.response(NewCommandId(), "bar" + ReportException(e));
         }
 
-        void baz(string v)
+        void refuse(string v)
         {
             Clients.Caller.response(NewCommandId(), "baz" + v);
         }
@@ -127,23 +127,23 @@ namespace SyriVel
             }
             catch (Exception e)
             {
-                bar(e);
+                error(e);
             }
         }
 
         void log(string[] data)
         {
             string kind = data[1];
-            string a = data[2];
+            string logData = data[2];
             try
             {
                 if (!Regex.IsMatch(kind, "^[A-Za-z0-9_]+$"))
                     throw new ArgumentException("kind");
-                db.ExecNonQuery("call spLog" + kind + "(@ppData)", TConnection.Parameter("@ppData", MySqlDbType.VarChar, a));
+                db.ExecNonQuery("call spLog" + kind + "(@ppData)", TConnection.Parameter("@ppData", MySqlDbType.VarChar, logData));
             }
             catch (Exception e)
             {
-                bar(e);
+                error(e);
             }
         }
 
@@ -172,17 +172,17 @@ namespace SyriVel
             }
             catch (Exception e)
             {
-                bar(e);
+                error(e);
             }
         }
 
         void Favorites(string[] adata)
         {
-            byte c1 = byte.Parse(adata[1]);
+            byte dbNo = byte.Parse(adata[1]);
             List<ItemRec> items = new List<ItemRec>();
             try
             {
-                using (new PooledReader(db, out MySqlDataReader reader, "call spFavorites(@dbNo)", TConnection.Parameter("@dbNo", MySqlDbType.UByte, c1)))
+                using (new PooledReader(db, out MySqlDataReader reader, "call spFavorites(@dbNo)", TConnection.Parameter("@dbNo", MySqlDbType.UByte, dbNo)))
                 {
                     while (reader.Read())
                     {
@@ -202,7 +202,7 @@ namespace SyriVel
             }
             catch (Exception e)
             {
-                bar(e);
+                error(e);
             }
         }
 
@@ -229,7 +229,7 @@ namespace SyriVel
             }
             catch (Exception e)
             {
-                bar(e);
+                error(e);
             }
         }
 
@@ -259,7 +259,7 @@ namespace SyriVel
             }
             catch (Exception e)
             {
-                bar(e);
+                error(e);
             }
         }
 
@@ -285,7 +285,7 @@ namespace SyriVel
             }
             catch (Exception e)
             {
-                bar(e);
+                error(e);
             }
         }
 
@@ -324,7 +324,7 @@ namespace SyriVel
                     }
                     else
                     {
-                        baz("no-price");
+                        refuse("no-price");
                         return;
                     }
                 }
@@ -349,11 +349,11 @@ namespace SyriVel
                     Clients.Caller.response(NewCommandId(), TSecurity.EncryptXOR(string.Format("item-list,{0},{1},{2},{3},{4},{5},{6}", shNo, nextNo, lastId, itemId, qty, price, dis), 64));
                 }
                 else
-                    baz("low-amount");
+                    refuse("low-amount");
             }
             catch (Exception e)
             {
-                bar(e);
+                error(e);
             }
         }
 
@@ -373,7 +373,7 @@ namespace SyriVel
             }
             catch (Exception e)
             {
-                bar(e);
+                error(e);
             }
         }
 
@@ -387,7 +387,7 @@ namespace SyriVel
             }
             catch (Exception e)
             {
-                bar(e);
+                error(e);
             }
         }
 
@@ -420,7 +420,7 @@ namespace SyriVel
             }
             catch (Exception e)
             {
-                bar(e);
+                error(e);
             }
         }
 
@@ -429,34 +429,34 @@ namespace SyriVel
         {
             string sql = Base64Encoder.FromBase64(adata[1]);
             string paramCount = adata[2];
-            string md5Value = Base64Encoder.FromBase64(adata[3]);
+            string searchWords = Base64Encoder.FromBase64(adata[3]);
 
             List<SearchRec> items = new List<SearchRec>();
 
             try
             {
-                string[] Blocks = md5Value.Split(' ');
-                string md5 = ";";
-                for (int i = 0; i < Blocks.Length; i++)
+                string[] words = searchWords.Split(' ');
+                string wordList = ";";
+                for (int i = 0; i < words.Length; i++)
                 {
-                    md5 += Blocks[i] + ";";
+                    wordList += words[i] + ";";
                 }
-                using (new PooledReader(db, out MySqlDataReader reader, string.Format(sql, paramCount), TConnection.Parameter("@p1", MySqlDbType.VarChar, md5)))
+                using (new PooledReader(db, out MySqlDataReader reader, string.Format(sql, paramCount), TConnection.Parameter("@p1", MySqlDbType.VarChar, wordList)))
                 {
                     int n = reader.FieldCount - 3;
                     while (reader.Read())
                     {
-                        string[] ss = new string[n];
+                        string[] extra = new string[n];
                         for (int i = 0; i < n; i++)
                         {
-                            ss[i] = reader[i + 3].ToString();
+                            extra[i] = reader[i + 3].ToString();
                         }
                         items.Add(new SearchRec()
                         {
                             Id = reader.GetUInt32(0),
                             Code = reader.GetString(1),
                             Name = reader.GetString(2),
-                            Extra = ss
+                            Extra = extra
                         });
                     }
                 }
@@ -464,7 +464,7 @@ namespace SyriVel
             }
             catch (Exception e)
             {
-                bar(e);
+                error(e);
             }
         }
 
@@ -484,7 +484,7 @@ namespace SyriVel
             }
             catch (Exception e)
             {
-                bar(e);
+                error(e);
             }
         }
     }
