@@ -105,8 +105,8 @@ namespace SyriVel.Controllers
 			try
 			{
 				RequestItemRates request = await TWebUtil.RequestJson<RequestItemRates>( Request );
-				MySqlParameter parameter1 = TConnection.Parameter( "?v1", MySqlDbType.UByte, request.Branch );
-				MySqlParameter parameter2 = TConnection.Parameter( "?v2", MySqlDbType.Int32, request.End );
+				MySqlParameter parameterBranch = TConnection.Parameter( "?v1", MySqlDbType.UByte, request.Branch );
+				MySqlParameter parameterEnd = TConnection.Parameter( "?v2", MySqlDbType.Int32, request.End );
 
 				// get effective rates
 				Dictionary<int, List<EffectiveRate>> effectiveRates = new Dictionary<int, List<EffectiveRate>>();
@@ -116,7 +116,7 @@ namespace SyriVel.Controllers
 				using ( PooledReader pooledReader = new PooledReader( DataConnection, out MySqlDataReader dataReader,
 					"SELECT t0.Branch, t2.Effective, t2.Item, t2.Cost, t2.Rate, t2.Flags FROM Rates AS t2" +
                     " JOIN Stations AS t0 ON t0.Id = t2.Station" +
-					" WHERE " + where + " ORDER BY 3 ASC, 1 ASC, 2 ASC", parameter1, parameter2 ) )
+					" WHERE " + where + " ORDER BY 3 ASC, 1 ASC, 2 ASC", parameterBranch, parameterEnd ) )
 				{
 					while ( dataReader.Read() )
 					{

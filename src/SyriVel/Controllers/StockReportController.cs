@@ -168,9 +168,9 @@ namespace SyriVel.Controllers
 					}
 					else
 					{
-						int[] totals = new int[4];
-						totals[index] = total;
-						this.totals.Add( code, new Totals() { Code = code, Balance = 0, Period = totals } );
+						int[] period = new int[4];
+						period[index] = total;
+						totals.Add( code, new Totals() { Code = code, Balance = 0, Period = period } );
 					}
 				}
 			}

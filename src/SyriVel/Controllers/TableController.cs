@@ -770,13 +770,12 @@ namespace SyriVel.Controllers
 						return new BadResult();
 					case ChangePasswordResult.Unhandled:
 						cTableName = TLookup.Tables[(int)cTable].Item2.TableName;
-						var cPassword = TLookup.Fields[(int)Lookup.Field_Passwordh].Item2;
+						cPwField = TLookup.Fields[(int)Lookup.Field_Passwordh].Item2;
 						if (par.Retype == "password")
 						{
 							if (TSecurity.Hash256(par.OldPp) != TLookup.GetStringX(cTable, Lookup.Field_Passwordh, par.UserId))
 								return new BadResult();
 						}
-						cPwField = cPassword;
 						cPw = TSecurity.Hash256(par.NewPp);
 						var cCode = TLookup.GetStringX(cTable, Lookup.Field_Code, par.UserId);
 						TLookup.DeleteRow(cTable, par.UserId);
@@ -796,7 +795,7 @@ namespace SyriVel.Controllers
 
 				var cOwner = par.RActInfo.Length > 0 && par.RActInfo[0] == '*'; // Act by Owner?
 				Program.UserAct(Conn, par.RUserId, par.RUserType, par.RActForm, (byte)SqlTranType.Update, cOwner ? 
-					(uint)par.UserId : 0, 
+					par.UserId : 0, 
 					(cOwner ? par.RActInfo.Substring(1) : $"change password:{par.UserId.ToString()}{par.RActInfo}"));
 				return TWebUtil.OkNull();
 			}
@@ -848,7 +847,7 @@ namespace SyriVel.Controllers
 				var par = await TWebUtil.RequestJson<RequestNewRecord>(Request);
 				if (par.UniqIndex != -1)
 				{
-					int i = (int)par.UniqIndex;
+					int i = par.UniqIndex;
 					do
 					{
 						int c = i % 10;
@@ -896,7 +895,7 @@ namespace SyriVel.Controllers
 				var par = await TWebUtil.RequestJson<RequestUpdateRecord>(Request);
 				if (par.UniqIndex != -1)
 				{
-					int i = (int)par.UniqIndex;
+					int i = par.UniqIndex;
 					do
 					{
 						int c = i % 10;
@@ -929,7 +928,7 @@ namespace SyriVel.Controllers
 				var cActInfo = par.ActInfo;
 				var cOwner = cActInfo.Length > 0 && cActInfo[0] == '*';
 				var cInfo = cOwner ? cActInfo.Substring(1) : $"edit:{par.Id.ToString()}{cActInfo}";
-				Program.UserAct(Conn, par.UserId, par.UserType, par.ActForm, (byte)SqlTranType.Update, cOwner ? (uint)par.Id : 0, cInfo);
+				Program.UserAct(Conn, par.UserId, par.UserType, par.ActForm, (byte)SqlTranType.Update, cOwner ? par.Id : 0, cInfo);
 				return Ok(JSON.Serialize(cRowsAffected));
 			}
 			catch(Exception ex) { return new ErrorResult(ex); }
@@ -1011,7 +1010,7 @@ namespace SyriVel.Controllers
 				var cOwner = cActInfo.Length > 0 && cActInfo[0] == '@';
 				var cNotDel = cActInfo.Length > 0 && cActInfo[0] == '*';
 				var cInfo = cOwner || cNotDel ? cActInfo.Substring(1) : $"delete:{par.Id.ToString()}{cActInfo}";
-				Program.UserAct(Conn, par.UserId, par.UserType, par.ActForm, (byte)SqlTranType.Delete, cNotDel ? (uint)par.Id : 0, cInfo);
+				Program.UserAct(Conn, par.UserId, par.UserType, par.ActForm, (byte)SqlTranType.Delete, cNotDel ? par.Id : 0, cInfo);
 
 				return Ok(JSON.Serialize(cRowsAffected));
 			}
@@ -1205,7 +1204,6 @@ namespace SyriVel.Controllers
 				{
 					using (new PooledReader(Conn, out var cReader, sql, cPars))
 					{
-						_ = cReader.FieldCount;
 						var cRows = new List<string[]>();
 						TSql.ReadAll(cReader, cRows);
 						cResult.Add(cRows);
@@ -1487,7 +1485,7 @@ namespace SyriVel.Controllers
 		//------------------------------------------------------------------------
 
 		[HttpPost, Route("uploadresult")]
-		public async Task<IHttpActionResult> uploadResult ()
+		public async Task<IHttpActionResult> UploadResult ()
 		{
 			try
 			{
@@ -1760,7 +1758,7 @@ namespace SyriVel.Controllers
 				var cCode = string.Empty;
 				Conn.ExecAction(modify =>
 				{ do {
-					cCode = cPrefix + (++cNo).ToString().PadLeft((int)par.Digits, '0');
+					cCode = cPrefix + (++cNo).ToString().PadLeft(par.Digits, '0');
 					cParCode.Value = cCode;
 				} while (TConnection.NewScalar(modify, "SELECT id FROM " + Program.QuoteName(par.TableName) + " WHERE code=@Code " + par.Cond, cParCode) != null); });
 				

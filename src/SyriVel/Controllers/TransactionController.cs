@@ -12,7 +12,7 @@ namespace SyriVel.Controllers
 {
     public class TransactionController : ApiController
     {
-        private static readonly TConnection my = new TConnection();
+        private static readonly TConnection DataConnection = new TConnection();
 
         public class RequestRetrieveStockOut
         {
@@ -30,11 +30,11 @@ namespace SyriVel.Controllers
                 var p2 = TConnection.Parameter("stock_out", MySqlDbType.UInt32, rq.StockOut);
                 // Sets retrieve only on stock-in rows whose sale_request matches a sale_po
                 // request; rows without a sales order keep their flag.
-                my.ExecNonQuery("update transaction inner join sale_po on sale_po.request = transaction.sale_request set retrieve = 1 where stock = @stock_in",
+                DataConnection.ExecNonQuery("update transaction inner join sale_po on sale_po.request = transaction.sale_request set retrieve = 1 where stock = @stock_in",
                     p1);
                 // Runs after the first update so t1.retrieve already holds the new flag; it copies
                 // that flag onto each pushed entry whose stock is @stock_out.
-                my.ExecNonQuery("update transaction t1 inner join transaction t2 on t1.push = t2.id set t2.retrieve = t1.retrieve where t1.stock = @stock_in and t2.stock = @stock_out",
+                DataConnection.ExecNonQuery("update transaction t1 inner join transaction t2 on t1.push = t2.id set t2.retrieve = t1.retrieve where t1.stock = @stock_in and t2.stock = @stock_out",
                     p1, p2);
                 return Ok<object>(null);
             }
@@ -58,7 +58,7 @@ namespace SyriVel.Controllers
             {
                 var rq = await TWebUtil.RequestJson<RequestStmtAcct>(Request);
                 List<string[]> lsArr = new List<string[]>();
-                using (new PooledReader(my, out MySqlDataReader rd, "exec stmt_acct @acct", TConnection.Parameter("acct", MySqlDbType.UInt32, rq.Sub)))
+                using (new PooledReader(DataConnection, out MySqlDataReader rd, "exec stmt_acct @acct", TConnection.Parameter("acct", MySqlDbType.UInt32, rq.Sub)))
                 {
                     var prd = 0;
                     var bal = 0M;
