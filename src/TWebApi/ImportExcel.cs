@@ -20,18 +20,18 @@ namespace TWebApi {
   /// tableName through the Field names as SQL columns, in list order.
   /// </summary>
   public class ImportExcel {
-    private List<ImportData> avr = new List<ImportData>();
+    private List<ImportData> headers = new List<ImportData>();
 
     /// <summary>
     /// One ValueFunc and type are shared by all given fields; use SetValueFunc afterwards to
     /// override individual fields.
     /// </summary>
-    public ImportExcel(NameValueCollection d, string[] fields, MySqlDbType type = MySqlDbType.VarChar, Func<string, object> valueFunc = null) {
-      AddHeaders(d, fields, type, valueFunc);
+    public ImportExcel(NameValueCollection pars, string[] fields, MySqlDbType type = MySqlDbType.VarChar, Func<string, object> valueFunc = null) {
+      AddHeaders(pars, fields, type, valueFunc);
     }
 
     public List<ImportData> Headers {
-      get { return avr; }
+      get { return headers; }
     }
 
     /// <summary>
@@ -39,7 +39,7 @@ namespace TWebApi {
     /// before reading any rows.
     /// </summary>
     public string GetHeader(string field) {
-      foreach( ImportData i in avr ) {
+      foreach( ImportData i in headers ) {
         if( i.Field == field ) {
           return i.Header;
         }
@@ -47,23 +47,23 @@ namespace TWebApi {
       throw new Exception(string.Format("brak kolumny w pliku Excel: {0}", field));
     }
 
-    public void AddHeader(NameValueCollection d, string field, MySqlDbType type = MySqlDbType.VarChar, Func<string, object> valueFunc = null) {
+    public void AddHeader(NameValueCollection pars, string field, MySqlDbType type = MySqlDbType.VarChar, Func<string, object> valueFunc = null) {
       if (valueFunc == null) {
         // Identity conversion keeps the cell text as the value when no converter is given.
         valueFunc = (a) => a;
       }
       // Index stays -1 until SetIndexes runs against the header row of a file.
-      avr.Add(new ImportData() { Field = field, Header = d.UploadPar(field), Index = -1, Type = type, Value = null, ValueFunc = valueFunc });
+      headers.Add(new ImportData() { Field = field, Header = pars.UploadPar(field), Index = -1, Type = type, Value = null, ValueFunc = valueFunc });
     }
 
-    public void AddHeaders(NameValueCollection d, string[] fields, MySqlDbType type = MySqlDbType.VarChar, Func<string, object> valueFunc = null) {
+    public void AddHeaders(NameValueCollection pars, string[] fields, MySqlDbType type = MySqlDbType.VarChar, Func<string, object> valueFunc = null) {
       foreach( string field in fields ) {
-        AddHeader(d, field, type, valueFunc);
+        AddHeader(pars, field, type, valueFunc);
       }
     }
 
     public void SetIndexes(IExcelDataReader reader) {
-      foreach( ImportData i in avr ) {
+      foreach( ImportData i in headers ) {
         i.Index = reader.HeaderIndex(i.Header);
       }
     }
@@ -73,7 +73,7 @@ namespace TWebApi {
     /// empty-name checks and parameter building.
     /// </summary>
     public void SetValues(IExcelDataReader reader) {
-      foreach( ImportData i in avr ) {
+      foreach( ImportData i in headers ) {
         string v = reader.ReadString(i.Index);
         i.StrValue = v;
         i.Value = i.ValueFunc(v);
@@ -81,7 +81,7 @@ namespace TWebApi {
     }
 
     public void SetValueFunc(string field, MySqlDbType type, Func<string, object> valueFunc) {
-      foreach( ImportData i in avr ) {
+      foreach( ImportData i in headers ) {
         if( i.Field == field ) {
           i.Type = type;
           i.ValueFunc = valueFunc;
@@ -149,12 +149,12 @@ namespace TWebApi {
 
     /// <summary>
     /// With isLookup, rows are matched by Name and updated instead of inserted; Name must be the
-    /// first header because AddRow reads avr[0].
+    /// first header because AddRow reads headers[0].
     /// </summary>
     public void ImportRows(TConnection conn, string tableName, string fileName, bool isLookup) {
       TExcel.ReadAll(fileName, (reader) => {
         this.SetIndexes(reader);
-        if(isLookup && (avr[0].Field != "Name")) {
+        if(isLookup && (headers[0].Field != "Name")) {
           throw new Exception("NameLookup: pierwsza kolumna musi mieć pole Name");
         }
       },
@@ -170,18 +170,18 @@ namespace TWebApi {
     private uint AddRow(TConnection conn, string tableName, bool isLookup) {
       string fields = string.Empty, values = string.Empty, sets = string.Empty;
       List<MySqlParameter> pars = new List<MySqlParameter>();
-      int i, iMax = avr.Count;
+      int i, iMax = headers.Count;
 
       // Field -> Header+Value
       for (i = 0; i < iMax; i++) {
         // Nazwy kolumn SQL
-        TString.AddField(ref fields, ref values, ref sets, pars, avr[i].Field, avr[i].Type, avr[i].StrValue, avr[i].Value);
+        TString.AddField(ref fields, ref values, ref sets, pars, headers[i].Field, headers[i].Type, headers[i].StrValue, headers[i].Value);
       }
 
       object id;
       if (isLookup) {
         //NameLookup: sprawdź czy wpis istnieje w tabeli:
-        string name = avr[0].StrValue;
+        string name = headers[0].StrValue;
         //NameLookup: nie importuj pustej nazwy
         if (name.Length == 0) {
           // The row is not written at all; the skip happens before the lookup query runs.
@@ -195,15 +195,13 @@ namespace TWebApi {
       }
 
       if (id == null) {
-        long count;
+        long lastId;
         int rows;
 
         // Insert
-        conn.ExecNonQuery($"INSERT INTO {tableName} ({fields.Substring(1)}) VALUES ({values.Substring(1)})", out count, out rows, pars.ToArray());
+        conn.ExecNonQuery($"INSERT INTO {tableName} ({fields.Substring(1)}) VALUES ({values.Substring(1)})", out lastId, out rows, pars.ToArray());
 
-        // count is the value received in the count argument of ExecNonQuery and is cast to uint
-        // for the returned id.
-        return (uint)count;
+        return (uint)lastId;
       } else {
         // Id is added after the field parameters, so the UPDATE has them all plus @Id.
         pars.Add(TConnection.Parameter("Id", MySqlDbType.UInt32, id));
