@@ -27,23 +27,23 @@ namespace SyriVel
             // read from it.
             AsyncHelper.RunSync(() => Lookup.Initialize(Program.BranchId, TWebUtil.AppSettings("CacheLocation", "")));
 
-            TLookup.TableRow itRow = TLookup.GetTableRowX(Lookup.Table_Setup, 1);
+            TLookup.TableRow setupRow = TLookup.GetTableRowX(Lookup.Table_Setup, 1);
             // Branch id zero takes the company name and address from the setup row, where they are
             // stored encrypted; the telephone number is stored as plain text.
             if (Program.BranchId == 0)
             {
-                Program.BranchName = TSecurity.Decrypt256Ex(itRow.GetString(Lookup.Field_Company).TrimEnd());
-                Program.BranchAddress = TSecurity.Decrypt256Ex(itRow.GetString(Lookup.Field_Address).TrimEnd());
-                Program.BranchTelNo = itRow.GetString(Lookup.Field_TelNo).TrimEnd();
+                Program.BranchName = TSecurity.Decrypt256Ex(setupRow.GetString(Lookup.Field_Company).TrimEnd());
+                Program.BranchAddress = TSecurity.Decrypt256Ex(setupRow.GetString(Lookup.Field_Address).TrimEnd());
+                Program.BranchTelNo = setupRow.GetString(Lookup.Field_TelNo).TrimEnd();
             }
             else
             {
                 // A nonzero branch id must exist in the branch table, since the name, address and
                 // telephone are read from that row.
-                TLookup.TableRow tRow = TLookup.GetTableRowX(Lookup.Table_Branch, Program.BranchId);
-                Program.BranchName = tRow.GetString(Lookup.Field_Name).TrimEnd();
-                Program.BranchAddress = tRow.GetString(Lookup.Field_Address).TrimEnd();
-                Program.BranchTelNo = tRow.GetString(Lookup.Field_TelNo).TrimEnd();
+                TLookup.TableRow branchRow = TLookup.GetTableRowX(Lookup.Table_Branch, Program.BranchId);
+                Program.BranchName = branchRow.GetString(Lookup.Field_Name).TrimEnd();
+                Program.BranchAddress = branchRow.GetString(Lookup.Field_Address).TrimEnd();
+                Program.BranchTelNo = branchRow.GetString(Lookup.Field_TelNo).TrimEnd();
             }
 
             // Web API is registered last, so requests are served only after the lookup cache and

@@ -37,7 +37,7 @@ namespace SyriVel
             // Each table's FieldIndexes lists which columns that table loads, and the list of
             // pairs further down maps every field index to its column name.
             await TLookup.Initialize(branchId, Table_EnumCount, Field_EnumCount, CacheKey_IdCache, CacheKey_CodeCache, CacheKey_ObjectCache,
-                          new (TableIndex, TableData)[9]
+                          new (TableIndex, TableData)[]
                             {(Table_Setup, new() { TableName = "setup", FieldIndexes = new[] { Field_Company, Field_CompanyHide, Field_CompanyStyle, Field_Acronym, Field_LogoMain,
                                                                                       Field_LogoWidth, Field_LogoHeight, Field_Govt, Field_Address, Field_TelNo } })
                             ,(Table_Users, new() { TableName = "ltbl91", FieldIndexes = new[] { Field_Code, Field_Name, Field_Photo, Field_Level, Field_Master, Field_Passwordh,

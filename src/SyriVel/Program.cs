@@ -59,17 +59,17 @@ public class Program {
             int date = int.Parse( s[3] );
             byte location = byte.Parse( s[4] );
             string kdat = formUsed == TranType.StockIn || formUsed == TranType.StockAdj ? string.Empty : "kdat=?kdat,";       // STIN & SADJ is a single transaction
-            MySqlParameter[] par1 = new MySqlParameter[] { TConnection.Parameter("tranid", MySqlDbType.UInt32, tranId),
+            MySqlParameter[] tranPars = new MySqlParameter[] { TConnection.Parameter("tranid", MySqlDbType.UInt32, tranId),
                                                            TConnection.Parameter("tran", MySqlDbType.UByte, (byte)formUsed) };
 
-            MySqlParameter py1 = TConnection.Parameter( "kdat", MySqlDbType.Int32, date );
+            MySqlParameter kdatPar = TConnection.Parameter( "kdat", MySqlDbType.Int32, date );
 
-            conn.ExecNonQuery( "delete from prstk where trantype=?tran and tranid=?tranid", par1 );
-            conn.ExecNonQuery( "delete from prmovf where trantype=?tran and tranid=?tranid", par1 );
+            conn.ExecNonQuery( "delete from prstk where trantype=?tran and tranid=?tranid", tranPars );
+            conn.ExecNonQuery( "delete from prmovf where trantype=?tran and tranid=?tranid", tranPars );
 
             if ( location == 0 ) {       // location-less
-                conn.ExecNonQuery( "insert into prmovf (trantype,tranid,store,kdat) values (?tran,?tranid,?store,?kdat)", new MySqlParameter[] { par1[0], par1[1], TConnection.Parameter("store", MySqlDbType.UByte, store), py1 } );
-                conn.ExecNonQuery( $"update prmovf set {kdat}qty=(select sum(kqty) from {QuoteName( detName )} where trantype=?tran and tranid=?tranid),amount=(select amount from {QuoteName( name )} where pcode=?tranid) where trantype=?tran and tranid=?tranid", new MySqlParameter[] { par1[0], par1[1], py1 } );
+                conn.ExecNonQuery( "insert into prmovf (trantype,tranid,store,kdat) values (?tran,?tranid,?store,?kdat)", new MySqlParameter[] { tranPars[0], tranPars[1], TConnection.Parameter("store", MySqlDbType.UByte, store), kdatPar } );
+                conn.ExecNonQuery( $"update prmovf set {kdat}qty=(select sum(kqty) from {QuoteName( detName )} where trantype=?tran and tranid=?tranid),amount=(select amount from {QuoteName( name )} where pcode=?tranid) where trantype=?tran and tranid=?tranid", new MySqlParameter[] { tranPars[0], tranPars[1], kdatPar } );
             }
         }
     };
@@ -110,8 +110,8 @@ public class Program {
                     tablePhoto = Lookup.Table_DbFilesUsersPhoto;
                     break;
             default:
-                    tableIndex = (TWebApi.TableIndex)( -1 );
-                    tablePhoto = (TWebApi.TableIndex)( -1 );
+                    tableIndex = Lookup.Table_None;
+                    tablePhoto = Lookup.Table_None;
                     return false;
         }
         return true;
@@ -187,10 +187,10 @@ public class Program {
 
     static string UploadList(TConnection conn, string filePath, NameValueCollection pars) { 
         string table = TWebApi.TWebUtil.UploadPar(pars, "Tab");
-        string hname = TWebApi.TWebUtil.UploadPar(pars, "Code");
-        string hcode = TWebApi.TWebUtil.UploadPar(pars, "HCode");
-        string nname = TWebApi.TWebUtil.UploadPar(pars, "Name");
-        string hname2 = TWebApi.TWebUtil.UploadPar(pars, "Pcode");
+        string codeHeader = TWebApi.TWebUtil.UploadPar(pars, "Code");
+        string hcodeHeader = TWebApi.TWebUtil.UploadPar(pars, "HCode");
+        string nameHeader = TWebApi.TWebUtil.UploadPar(pars, "Name");
+        string pcodeHeader = TWebApi.TWebUtil.UploadPar(pars, "Pcode");
 
         using (FileStream stream = File.Open(filePath, FileMode.Open, FileAccess.Read)) {
             using (IExcelDataReader reader = TExcel.ExcelReader(stream,filePath)) {
@@ -199,37 +199,37 @@ public class Program {
                         throw new Exception(gx.axa(5457) + table);
                     }
 
-                int namei = TLibs.TExcel.HeaderIndex( reader, hname, 0 );
-                int hcodei = TLibs.TExcel.HeaderIndex( reader, hcode, 0 );
-                int namei2 = TLibs.TExcel.HeaderIndex( reader, nname, 0 );
-                int hname2i = TLibs.TExcel.HeaderIndex( reader, hname2, 0 );
+                int codeIndex = TLibs.TExcel.HeaderIndex( reader, codeHeader, 0 );
+                int hcodeIndex = TLibs.TExcel.HeaderIndex( reader, hcodeHeader, 0 );
+                int nameIndex = TLibs.TExcel.HeaderIndex( reader, nameHeader, 0 );
+                int pcodeIndex = TLibs.TExcel.HeaderIndex( reader, pcodeHeader, 0 );
 
                 while (reader.Read()) {
-                    string name = TLibs.TExcel.ReadString(reader, namei);
-                    if (name.Length == 0) {
+                    string code = TLibs.TExcel.ReadString(reader, codeIndex);
+                    if (code.Length == 0) {
                         continue;
                     }
-                    string hcodes = TLibs.TExcel.ReadString(reader, hcodei);
-                    string name2 = TLibs.TExcel.ReadString(reader, namei2);
-                    string hname3 = TLibs.TExcel.ReadString(reader, hname2i);
+                    string hcode = TLibs.TExcel.ReadString(reader, hcodeIndex);
+                    string name = TLibs.TExcel.ReadString(reader, nameIndex);
+                    string pcode = TLibs.TExcel.ReadString(reader, pcodeIndex);
 
                     string insSub = string.Empty, insVal = string.Empty;
                     string updVal = string.Empty;
-                    List<MySqlParameter> pars3 = new List<MySqlParameter>();
+                    List<MySqlParameter> fieldPars = new List<MySqlParameter>();
 
-                    TLibs.TString.AddField( ref insSub, ref insVal, ref updVal, pars3, "Code", MySqlDbType.VarChar, name, null );
-                    TLibs.TString.AddField( ref insSub, ref insVal, ref updVal, pars3, "HCode", MySqlDbType.VarChar, hcodes, null );
-                    TLibs.TString.AddField( ref insSub, ref insVal, ref updVal, pars3, "Name", MySqlDbType.VarChar, name2, null );
-                    TLibs.TString.AddField( ref insSub, ref insVal, ref updVal, pars3, "Pcode", MySqlDbType.VarChar, hname3, null );
+                    TLibs.TString.AddField( ref insSub, ref insVal, ref updVal, fieldPars, "Code", MySqlDbType.VarChar, code, null );
+                    TLibs.TString.AddField( ref insSub, ref insVal, ref updVal, fieldPars, "HCode", MySqlDbType.VarChar, hcode, null );
+                    TLibs.TString.AddField( ref insSub, ref insVal, ref updVal, fieldPars, "Name", MySqlDbType.VarChar, name, null );
+                    TLibs.TString.AddField( ref insSub, ref insVal, ref updVal, fieldPars, "Pcode", MySqlDbType.VarChar, pcode, null );
 
-                    MySqlParameter p1 = TConnection.Parameter( "Code", MySqlDbType.VarChar, name );
-                    uint id = Convert.ToUInt32(conn.ExecScalar("select pcode from product where Code=?Code", new MySqlParameter[] { p1 }));
+                    MySqlParameter codePar = TConnection.Parameter( "Code", MySqlDbType.VarChar, code );
+                    uint id = Convert.ToUInt32(conn.ExecScalar("select pcode from product where Code=?Code", new MySqlParameter[] { codePar }));
                     if (id == 0) {
-                        conn.ExecNonQuery($"insert into product ({insSub.Substring(1)}) values ({insVal.Substring(1)})", out long insId, out _, pars3.ToArray());
+                        conn.ExecNonQuery($"insert into product ({insSub.Substring(1)}) values ({insVal.Substring(1)})", out long insId, out _, fieldPars.ToArray());
                         id = (uint)insId;
                     } else {
-                        pars3.Add( TConnection.Parameter( "pcode", MySqlDbType.UInt16, id ) );
-                        conn.ExecNonQuery($"update product set {updVal.Substring(1)} where pcode=?pcode", pars3.ToArray());
+                        fieldPars.Add( TConnection.Parameter( "pcode", MySqlDbType.UInt16, id ) );
+                        conn.ExecNonQuery($"update product set {updVal.Substring(1)} where pcode=?pcode", fieldPars.ToArray());
                     }
                 }
             }

@@ -50,7 +50,7 @@ namespace TLibs
             SuspendLayout();
             labelMessage.Font = new System.Drawing.Font("맑은 고딕", 17.25F, System.Drawing.FontStyle.Regular,System.Drawing.GraphicsUnit.Point, ((byte)(0)));
             labelMessage.Location = new System.Drawing.Point(5, 46);
-            labelMessage.Name = "yh";
+            labelMessage.Name = "labelMessage";
             labelMessage.Size = new System.Drawing.Size(620, 29);
             labelMessage.TabIndex = 1;
             labelMessage.Text = "잠시만 기다려 주세요";
